@@ -136,7 +136,7 @@ sealed class CompanionForm : Form
     {
         // Mnemonics are turned off so that an ampersand in label text, such as "AI & connections",
         // shows up literally instead of underlining the next character.
-        if (control is Label) { ((Label)control).UseMnemonic = false; }
+        if (control is Label label) { label.UseMnemonic = false; }
         control.Anchor = AnchorStyles.Left | AnchorStyles.Right;
         panel.Controls.Add(control);
     }
