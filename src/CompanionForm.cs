@@ -195,8 +195,7 @@ sealed class CompanionForm : Form
         // The token is single-use, so it is cleared before the request is sent and has to be
         // pasted again if pairing fails.
         token.Clear();
-        var result = await backend.Send("pair", fields);
-        Apply(result);
+        Apply(await backend.Send("pair", fields));
     }
     private async Task LoadStatus()
     {
